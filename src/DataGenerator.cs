@@ -5,6 +5,7 @@ using System.Windows.Forms;
 using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Architecture;
+using MELRONO.Properties;
 
 namespace MELRONO
 {
@@ -83,7 +84,7 @@ namespace MELRONO
 
         public GeneratorStatus SaveSPFile(string fileName)
         {
-            // Failure is the default, so any path that does not reach both steps reports FAILURE.
+            // Failure is the default; a cancelled import reports CANCEL.
             GeneratorStatus retval = GeneratorStatus.FAILURE;
             try
             {
@@ -93,6 +94,8 @@ namespace MELRONO
                 // && means WriteSPFile runs only when the import finished without being cancelled.
                 if (this.ImportInternal() && WriteSPFile(synstr(fileName)))
                     retval = GeneratorStatus.SUCCESS;
+                else if (m_RevitExportCancel.CancelProcess)
+                    retval = GeneratorStatus.CANCEL;
 
                 // CloseFile is skipped when an exception is thrown. The finally block only closes
                 // the progress form.

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Windows.Forms;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
+using MELRONO.Properties;
 
 namespace MELRONO
 {
@@ -229,6 +230,7 @@ namespace MELRONO
                 stringCollection.Add(o);
             }
 
+            Settings.Default.s_stringsToMatch = stringCollection;
             Settings.Default.Save();
         }
 

@@ -604,9 +604,9 @@ namespace MELRONO
             try
             {
                 int count = polyline.NumberOfCoordinates;
-                // Returning here still leaves the entity opened above unclosed.
                 if (count < 2)
                 {
+                    m_dg.CloseEntity();
                     return RenderNodeAction.Skip;
                 }
                 CMelronoPoint3DArray points = new CMelronoPoint3DArray();

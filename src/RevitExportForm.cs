@@ -35,6 +35,7 @@ namespace MELRONO
         public RevitExportForm(UIApplication revit, ExternalCommandData commandData)
         {
             InitializeComponent();
+            Load += (sender, e) => populateCBoxViews();
             m_Revit = revit;
             m_commandData = commandData;
             m_Generator = new DataGenerator(m_Revit.Application, m_Revit.ActiveUIDocument.Document, m_Revit.ActiveUIDocument.Document.ActiveView);

@@ -1,0 +1,124 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using System.Xml.Linq;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.UI;
+using MELRONO.Properties;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace MELRONO.Tests
+{
+    /// <summary>
+    /// Small models built in memory, exported the way the add-in does it.
+    /// </summary>
+    public abstract class TestModel : IDisposable
+    {
+        protected readonly Document m_doc;
+        protected readonly View3D m_view;
+        protected readonly string m_dir = Path.Combine(Path.GetTempPath(), "melrono-tests-" + Guid.NewGuid().ToString("N"));
+
+        protected TestModel()
+        {
+            Settings.Default.Reset();
+            Directory.CreateDirectory(m_dir);
+            m_doc = new Document("Office");
+            m_view = m_doc.Add(new View3D { Name = "{3D}" });
+            m_doc.ActiveView = m_view;
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(m_dir, true);
+        }
+
+        protected static Solid Square(double size, Material material = null)
+        {
+            XYZ[] loop = { new XYZ(0, 0, 0), new XYZ(size, 0, 0), new XYZ(size, size, 0), new XYZ(0, size, 0) };
+            return new Solid(new[] { new Face(loop) { MaterialElementId = material == null ? ElementId.InvalidElementId : material.Id } });
+        }
+
+        protected T Add<T>(T element, string category, params GeometryObject[] geometry) where T : Element
+        {
+            element.Category = category == null ? null : new Category(category);
+            element.GeometryObjects.AddRange(geometry);
+            return m_doc.Add(element);
+        }
+
+        protected UIApplication Open()
+        {
+            Autodesk.Revit.ApplicationServices.Application app = new Autodesk.Revit.ApplicationServices.Application();
+            app.Documents.Insert(m_doc);
+            return new UIApplication(app) { ActiveUIDocument = new UIDocument(m_doc) };
+        }
+
+        /// <summary>
+        /// Exports the active view as the export dialog's Save does and reads the file back.
+        /// </summary>
+        protected XElement Export(DataGenerator.GeneratorStatus expected = DataGenerator.GeneratorStatus.SUCCESS)
+        {
+            string path = Path.Combine(m_dir, "out.sp");
+            DataGenerator generator = new DataGenerator(Open().Application, m_doc, m_doc.ActiveView);
+            generator.SetBuildResourceTreeOnImport(true);
+            Assert.Equal(expected, generator.SaveSPFile(path));
+            return File.Exists(path) ? XElement.Load(path) : null;
+        }
+
+        /// <summary>
+        /// The entity reached from the root through the named children.
+        /// </summary>
+        protected static XElement Entity(XElement file, params string[] names)
+        {
+            XElement e = file.Element("Entities");
+            foreach (string name in names)
+            {
+                e = e.Elements("Entity").Single(x => (string)x.Attribute("name") == name);
+            }
+            return e;
+        }
+
+        /// <summary>
+        /// The library entity an element's include refers to.
+        /// </summary>
+        protected static XElement Included(XElement file, XElement entity)
+        {
+            string number = (string)entity.Element("Include").Attribute("ref");
+            return file.Element("IncludeLibrary").Elements("Entity").Single(x => (string)x.Attribute("number") == number);
+        }
+
+        protected static string Field(XElement entity, string name)
+        {
+            return (string)entity.Elements("UserField").Single(f => (string)f.Attribute("name") == name).Attribute("value");
+        }
+
+        protected static float[] Numbers(string text)
+        {
+            return text.Split(' ').Select(s => float.Parse(s, CultureInfo.InvariantCulture)).ToArray();
+        }
+
+        /// <summary>
+        /// Runs the action on the first open form of the type, from the message loop a modal
+        /// dialog runs, so that a test can answer the dialog it opened.
+        /// </summary>
+        protected static Timer Answer<T>(Action<T> action) where T : Form
+        {
+            Timer timer = new Timer { Interval = 50 };
+            timer.Tick += (sender, e) =>
+            {
+                T form = Application.OpenForms.OfType<T>().FirstOrDefault(f => f.Visible);
+                if (form != null)
+                {
+                    timer.Stop();
+                    action(form);
+                }
+            };
+            timer.Start();
+            return timer;
+        }
+    }
+}
