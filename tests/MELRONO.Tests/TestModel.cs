@@ -101,24 +101,67 @@ namespace MELRONO.Tests
             return text.Split(' ').Select(s => float.Parse(s, CultureInfo.InvariantCulture)).ToArray();
         }
 
-        /// <summary>
-        /// Runs the action on the first open form of the type, from the message loop a modal
-        /// dialog runs, so that a test can answer the dialog it opened.
-        /// </summary>
-        protected static Timer Answer<T>(Action<T> action) where T : Form
+        protected static T Control<T>(Form form, string name) where T : System.Windows.Forms.Control
         {
-            Timer timer = new Timer { Interval = 50 };
-            timer.Tick += (sender, e) =>
+            return (T)form.Controls.Find(name, true).Single();
+        }
+
+        protected static string RunCommand(Autodesk.Revit.UI.IExternalCommand command, UIApplication ui)
+        {
+            string message = "";
+            Assert.Equal(Result.Succeeded, command.Execute(new ExternalCommandData(ui), ref message, new ElementSet()));
+            return message;
+        }
+    }
+
+    /// <summary>
+    /// Answers the modal dialogs a test opens, from their own message loop: each step answers the
+    /// next one; any other dialog is recorded and closed, so that no test waits for a person.
+    /// </summary>
+    public sealed class Dialogs : IDisposable
+    {
+        private readonly Timer m_timer = new Timer { Interval = 50 };
+        private readonly Queue<Action<Form>> m_steps;
+        private readonly HashSet<Form> m_answered = new HashSet<Form>();
+        public readonly List<string> Unexpected = new List<string>();
+
+        public Dialogs(params Action<Form>[] steps)
+        {
+            m_steps = new Queue<Action<Form>>(steps);
+            // The step runs after the tick, so that a dialog it opens is answered by later ticks.
+            m_timer.Tick += (sender, e) =>
             {
-                T form = Application.OpenForms.OfType<T>().FirstOrDefault(f => f.Visible);
+                Form form = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Visible && f.Modal && m_answered.Add(f));
                 if (form != null)
                 {
-                    timer.Stop();
-                    action(form);
+                    form.BeginInvoke((MethodInvoker)(() => Answer(form)));
                 }
             };
-            timer.Start();
-            return timer;
+            m_timer.Start();
+        }
+
+        private void Answer(Form form)
+        {
+            try
+            {
+                if (m_steps.Count == 0)
+                {
+                    throw new InvalidOperationException("no step left");
+                }
+                m_steps.Dequeue()(form);
+            }
+            catch (Exception ex)
+            {
+                Unexpected.Add(form.GetType().Name + " '" + form.Text + "': " + ex.Message);
+                form.Close();
+            }
+        }
+
+        public void Dispose()
+        {
+            m_timer.Dispose();
+            Assert.Empty(Unexpected);
+            Assert.Empty(m_steps);
         }
     }
 }
