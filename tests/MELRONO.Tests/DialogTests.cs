@@ -1,9 +1,10 @@
-using System.Collections;
+using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using MELRONO.Properties;
+using System.Xml.Linq;
 using Xunit;
 
 namespace MELRONO.Tests
@@ -11,11 +12,14 @@ namespace MELRONO.Tests
     public class DialogTests : TestModel
     {
         [Fact]
-        public void ExportDialogListsThe3DViewsAndActivatesThe3DView()
+        public void ExportDialogActivatesThe3DViewAndSavesIt()
         {
             View3D south = m_doc.Add(new View3D { Name = "South" });
             m_doc.Add(new ViewPlan { Name = "Level 1" });
+            Element wall = Add(new Element { Name = "Wall 1" }, "Walls", Square(1));
+            south.HideElements(new[] { wall.Id });
             m_doc.ActiveView = south;
+            string path = Path.Combine(m_dir, "office.sp");
             object[] items = null;
             object selected = null;
             using (new Dialogs(form =>
@@ -23,13 +27,32 @@ namespace MELRONO.Tests
                 ComboBox views = Control<ComboBox>(form, "cboxViews");
                 items = views.Items.Cast<object>().ToArray();
                 selected = views.SelectedItem;
-                Control<Button>(form, "btnCancel").PerformClick();
-            }))
+                Control<Button>(form, "btnSave").PerformClick();
+            }, save => AnswerSave(save, path)))
             {
                 RunCommand(new ExportDialogCommand(), Open());
             }
             Assert.Equal(new object[] { "{3D}", "South" }, items);
             Assert.Equal("{3D}", selected);
+            Assert.Same(m_view, m_doc.ActiveView);
+            Assert.NotNull(Entity(XElement.Load(path), "Office", "Walls", "Walls", "Wall 1"));
+        }
+
+        [Fact]
+        public void ExportDialogWarnsOfTemplatesAndLinkedModels()
+        {
+            m_doc.Add(new View3D { Name = "Template", IsTemplate = true });
+            string[] warnings = new string[2];
+            using (new Dialogs(form =>
+            {
+                Control<ComboBox>(form, "cboxViews").SelectedItem = "Template";
+                Control<CheckBox>(form, "cbIncludeLinked").Checked = true;
+                Control<Button>(form, "btnCancel").PerformClick();
+            }, template => { warnings[0] = template.Text; template.Close(); }, linked => { warnings[1] = linked.Text; linked.Close(); }))
+            {
+                RunCommand(new ExportDialogCommand(), Open());
+            }
+            Assert.Equal(new[] { RevitExportResource.MESSAGE_BOX_TITLE, RevitExportResource.MESSAGE_BOX_TITLE }, warnings);
             Assert.Same(m_view, m_doc.ActiveView);
         }
 
@@ -55,11 +78,11 @@ namespace MELRONO.Tests
             {
                 RunCommand(new ExportSettingsCommand(), Open());
             }
-            Settings.Default.Reload();
-            Assert.True(Settings.Default.s_createViewpoints);
-            Assert.True(Settings.Default.s_onlyMatchingUserFields);
-            Assert.Equal(new object[] { "Area" }, Settings.Default.s_stringsToMatch.Cast<object>());
-            Assert.Equal(2, Settings.Default.s_comboResourceTypeSelectedIndex);
+            Settings next = new Settings();
+            Assert.True(next.s_createViewpoints);
+            Assert.True(next.s_onlyMatchingUserFields);
+            Assert.Equal(new object[] { "Area" }, next.s_stringsToMatch.Cast<object>());
+            Assert.Equal(2, next.s_comboResourceTypeSelectedIndex);
 
             object[] shown = null;
             using (new Dialogs(form =>
@@ -72,10 +95,10 @@ namespace MELRONO.Tests
                 RunCommand(new ExportSettingsCommand(), Open());
             }
             Assert.Equal(new object[] { "Area" }, shown);
-            Settings.Default.Reload();
-            Assert.False(Settings.Default.s_createViewpoints);
-            Assert.Empty(Settings.Default.s_stringsToMatch);
-            Assert.Equal(0, Settings.Default.s_comboResourceTypeSelectedIndex);
+            next = new Settings();
+            Assert.False(next.s_createViewpoints);
+            Assert.Empty(next.s_stringsToMatch);
+            Assert.Equal(0, next.s_comboResourceTypeSelectedIndex);
         }
 
         [Fact]

@@ -15,20 +15,11 @@ namespace MELRONO.Tests
     {
         private static readonly string s_sample = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "sample-model.xml");
 
-        private static IEnumerable<Control> Descendants(Control control)
-        {
-            return control.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(Descendants(c)));
-        }
-
         [Fact]
         public void ExportCommandWritesTheSampleModelToTheChosenFile()
         {
             string path = Path.Combine(m_dir, "house.sp");
-            using (new Dialogs(save =>
-            {
-                Descendants(save).OfType<ComboBox>().Single(c => c.GetType() == typeof(ComboBox) && c.DropDownStyle == ComboBoxStyle.DropDown).Text = path;
-                ((Button)save.AcceptButton).PerformClick();
-            }))
+            using (new Dialogs(save => AnswerSave(save, path)))
             {
                 Assert.Equal(0, Revit.Program.Main(new[] { s_sample, "Export" }));
             }

@@ -60,13 +60,24 @@ namespace MELRONO.Tests
         /// <summary>
         /// Exports the active view as the export dialog's Save does and reads the file back.
         /// </summary>
-        protected XElement Export(DataGenerator.GeneratorStatus expected = DataGenerator.GeneratorStatus.SUCCESS)
+        protected XElement Export(DataGenerator.GeneratorStatus expected = DataGenerator.GeneratorStatus.SUCCESS, Action<DataGenerator> prepare = null)
         {
-            string path = Path.Combine(m_dir, "out.sp");
+            string path = Path.Combine(m_dir, Guid.NewGuid().ToString("N") + ".sp");
             DataGenerator generator = new DataGenerator(Open().Application, m_doc, m_doc.ActiveView);
             generator.SetBuildResourceTreeOnImport(true);
+            prepare?.Invoke(generator);
             Assert.Equal(expected, generator.SaveSPFile(path));
             return File.Exists(path) ? XElement.Load(path) : null;
+        }
+
+        protected static Parameter Parameter(string name, StorageType storage, object value, ParameterType type = ParameterType.Text, UnitType unit = UnitType.UT_Undefined)
+        {
+            return new Parameter(new Definition(name, type, unit), storage, value);
+        }
+
+        protected static IEnumerable<string> Names(XElement entity)
+        {
+            return entity.Elements("Entity").Select(e => (string)e.Attribute("name"));
         }
 
         /// <summary>
@@ -104,6 +115,20 @@ namespace MELRONO.Tests
         protected static T Control<T>(Form form, string name) where T : System.Windows.Forms.Control
         {
             return (T)form.Controls.Find(name, true).Single();
+        }
+
+        /// <summary>
+        /// Types the path into the save dialog and saves.
+        /// </summary>
+        protected static void AnswerSave(Form dialog, string path)
+        {
+            Descendants(dialog).OfType<ComboBox>().Single(c => c.GetType() == typeof(ComboBox) && c.DropDownStyle == ComboBoxStyle.DropDown).Text = path;
+            ((Button)dialog.AcceptButton).PerformClick();
+        }
+
+        private static IEnumerable<System.Windows.Forms.Control> Descendants(System.Windows.Forms.Control control)
+        {
+            return control.Controls.Cast<System.Windows.Forms.Control>().SelectMany(c => new[] { c }.Concat(Descendants(c)));
         }
 
         protected static string RunCommand(Autodesk.Revit.UI.IExternalCommand command, UIApplication ui)
