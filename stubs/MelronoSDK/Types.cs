@@ -31,10 +31,25 @@ namespace MELRONO
 
     public static class CMelronoProductVersion
     {
-        public static int MAJOR() { return 1; }
-        public static int MINOR() { return 0; }
-        public static int PATCH() { return 0; }
-        public static int BUILD_NUMBER() { return 0; }
+        public static int MAJOR()
+        {
+            return 1;
+        }
+
+        public static int MINOR()
+        {
+            return 0;
+        }
+
+        public static int PATCH()
+        {
+            return 0;
+        }
+
+        public static int BUILD_NUMBER()
+        {
+            return 0;
+        }
     }
 
     public class CMelronoString
@@ -66,16 +81,30 @@ namespace MELRONO
             m_value = value;
         }
 
-        public bool isValid() { return m_value > 0; }
-        public bool isNULL() { return m_value == 0; }
+        public bool isValid()
+        {
+            return m_value > 0;
+        }
+
+        public bool isNULL()
+        {
+            return m_value == 0;
+        }
 
         public bool Equals(CMelronoID other)
         {
             return !ReferenceEquals(other, null) && other.m_value == m_value;
         }
 
-        public override bool Equals(object obj) { return Equals(obj as CMelronoID); }
-        public override int GetHashCode() { return m_value.GetHashCode(); }
+        public override bool Equals(object obj)
+        {
+            return Equals(obj as CMelronoID);
+        }
+
+        public override int GetHashCode()
+        {
+            return m_value.GetHashCode();
+        }
     }
 
     // Row-major 4x4, translation in the last row.
@@ -110,8 +139,15 @@ namespace MELRONO
         internal CMelronoColorRGB m_diffuse;
         internal CMelronoColorRGB m_transmission;
 
-        public void setDiffuse(CMelronoColorRGB color) { m_diffuse = color; }
-        public void setTransmission(CMelronoColorRGB color) { m_transmission = color; }
+        public void setDiffuse(CMelronoColorRGB color)
+        {
+            m_diffuse = color;
+        }
+
+        public void setTransmission(CMelronoColorRGB color)
+        {
+            m_transmission = color;
+        }
     }
 
     public class CMelronoPoint3D
@@ -225,10 +261,25 @@ namespace MELRONO
         internal CMelronoPoint3D m_forwards = new CMelronoPoint3D(0, 1, 0);
         internal CMelronoCameraProjectionMode m_mode;
 
-        public void setPosition(CMelronoPoint3D p) { m_position = p; }
-        public void setUp(CMelronoPoint3D p) { m_up = p; }
-        public void setForwards(CMelronoPoint3D p) { m_forwards = p; }
-        public void setProjectionMode(CMelronoCameraProjectionMode mode) { m_mode = mode; }
+        public void setPosition(CMelronoPoint3D p)
+        {
+            m_position = p;
+        }
+
+        public void setUp(CMelronoPoint3D p)
+        {
+            m_up = p;
+        }
+
+        public void setForwards(CMelronoPoint3D p)
+        {
+            m_forwards = p;
+        }
+
+        public void setProjectionMode(CMelronoCameraProjectionMode mode)
+        {
+            m_mode = mode;
+        }
     }
 
     public class CMelronoViewpoint
@@ -238,11 +289,30 @@ namespace MELRONO
         internal XElement m_camera;
         internal readonly List<CMelronoID> m_cuttingPlanes = new List<CMelronoID>();
 
-        public void setName(CMelronoString name) { m_name = CMelronoString.Of(name); }
-        public void setIsViewpoint(bool value) { m_isViewpoint = value; }
-        public void setIsFocusTime(bool value) { m_isFocusTime = value; }
-        public void setViewpoint(CMelronoViewpointCamera camera) { m_camera = Camera(camera); }
-        public void addCuttingPlaneID(CMelronoID id) { m_cuttingPlanes.Add(id); }
+        public void setName(CMelronoString name)
+        {
+            m_name = CMelronoString.Of(name);
+        }
+
+        public void setIsViewpoint(bool value)
+        {
+            m_isViewpoint = value;
+        }
+
+        public void setIsFocusTime(bool value)
+        {
+            m_isFocusTime = value;
+        }
+
+        public void setViewpoint(CMelronoViewpointCamera camera)
+        {
+            m_camera = Camera(camera);
+        }
+
+        public void addCuttingPlaneID(CMelronoID id)
+        {
+            m_cuttingPlanes.Add(id);
+        }
     }
 
     public class CMelronoCuttingPlane
@@ -251,9 +321,20 @@ namespace MELRONO
         internal CMelronoTransform m_transform = new CMelronoTransform();
         internal bool m_showManipulator;
 
-        public void setName(CMelronoString name) { m_name = CMelronoString.Of(name); }
-        public void setTransform(CMelronoTransform t) { m_transform = t; }
-        public void setShowManipulator(bool show) { m_showManipulator = show; }
+        public void setName(CMelronoString name)
+        {
+            m_name = CMelronoString.Of(name);
+        }
+
+        public void setTransform(CMelronoTransform t)
+        {
+            m_transform = t;
+        }
+
+        public void setShowManipulator(bool show)
+        {
+            m_showManipulator = show;
+        }
     }
 
     public class CMelrono3DSubFilter
@@ -261,8 +342,15 @@ namespace MELRONO
         internal bool m_inUse;
         internal CMelronoFilterPolarity m_polarity;
 
-        public void setInUse(bool inUse) { m_inUse = inUse; }
-        public void setPolarity(CMelronoFilterPolarity polarity) { m_polarity = polarity; }
+        public void setInUse(bool inUse)
+        {
+            m_inUse = inUse;
+        }
+
+        public void setPolarity(CMelronoFilterPolarity polarity)
+        {
+            m_polarity = polarity;
+        }
     }
 
     public class CMelrono3DFilter
@@ -271,8 +359,15 @@ namespace MELRONO
         internal CMelronoFilterPolarity m_polarity;
         internal XElement m_sub;
 
-        public void setName(CMelronoString name) { m_name = CMelronoString.Of(name); }
-        public void setPolarity(CMelronoFilterPolarity polarity) { m_polarity = polarity; }
+        public void setName(CMelronoString name)
+        {
+            m_name = CMelronoString.Of(name);
+        }
+
+        public void setPolarity(CMelronoFilterPolarity polarity)
+        {
+            m_polarity = polarity;
+        }
 
         public void set3DFilter(CMelrono3DSubFilter sub)
         {

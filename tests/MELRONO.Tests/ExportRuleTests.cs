@@ -25,6 +25,24 @@ namespace MELRONO.Tests
         }
 
         [Fact]
+        public void AnUnwritablePathFailsBeforeTheExportStarts()
+        {
+            Add(new Element { Name = "Wall 1" }, "Walls", Square(1));
+            DataGenerator generator = new DataGenerator(Open().Application, m_doc, m_view);
+            string caption = null;
+            using (new Dialogs(message =>
+            {
+                caption = message.Text;
+                message.Close();
+            }))
+            {
+                Assert.Equal(DataGenerator.GeneratorStatus.FAILURE, generator.SaveSPFile(Path.Combine(m_dir, "missing", "out.sp")));
+            }
+            Assert.Equal(RevitExportResource.MESSAGE_BOX_TITLE, caption);
+            Assert.Equal(0, generator.m_garsatoEntitiesTreeCounter);
+        }
+
+        [Fact]
         public void LinkedModelsAreGroupedAndMovedByTheLinkTransform()
         {
             Add(new Element { Name = "Wall 1" }, "Walls", Square(1));

@@ -1,8 +1,7 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Windows.Forms;
+using MELRONO.Properties;
 using System.Xml.Linq;
 using Xunit;
 
@@ -19,6 +18,8 @@ namespace MELRONO.Tests
         public void ExportCommandWritesTheSampleModelToTheChosenFile()
         {
             string path = Path.Combine(m_dir, "house.sp");
+            Settings.Default.s_createResourcesFrom3D = false;
+            Settings.Default.s_comboResourceTypeSelectedIndex = 2;
             using (new Dialogs(save => AnswerSave(save, path)))
             {
                 Assert.Equal(0, Revit.Program.Main(new[] { s_sample, "Export" }));
@@ -28,6 +29,24 @@ namespace MELRONO.Tests
                 Entity(file, "Sample House").Elements("Entity").Where(e => e.Element("Workspace") == null).Select(e => (string)e.Attribute("name")));
             Assert.Equal(new[] { "Living Room", "Plant Room" },
                 file.Descendants("Workspace").Select(w => (string)w.Parent.Attribute("name")));
+            Assert.Equal("false", (string)file.Element("Settings").Attribute("buildResourceTree"));
+            Assert.Equal("RESOURCE_TYPE_MATERIAL", (string)file.Element("Settings").Attribute("defaultResourceType"));
+            Assert.Equal("0 0 1", (string)file.Element("WorkspaceMaterial").Attribute("diffuse"));
+        }
+
+        [Fact]
+        public void AStoredResourceTypeThatIsNotDefinedFallsBackToOther()
+        {
+            Settings.Default.s_comboResourceTypeSelectedIndex = 7;
+            Add(new Autodesk.Revit.DB.Element { Name = "Wall 1" }, "Walls", Square(1));
+            string path = Path.Combine(m_dir, "office.sp");
+            using (new Dialogs(save => AnswerSave(save, path)))
+            {
+                RunCommand(new ExportCommand(), Open());
+            }
+            XElement settings = XElement.Load(path).Element("Settings");
+            Assert.Equal("true", (string)settings.Attribute("buildResourceTree"));
+            Assert.Equal("RESOURCE_TYPE_OTHER", (string)settings.Attribute("defaultResourceType"));
         }
     }
 }
