@@ -31,8 +31,6 @@ namespace Autodesk.Revit.DB
     {
         private readonly List<Document> m_documents = new List<Document>();
 
-        public int Size { get { return m_documents.Count; } }
-
         public bool Insert(Document document)
         {
             m_documents.Add(document);

@@ -25,7 +25,7 @@ namespace Autodesk.Revit.DB
         public bool IsFamilyDocument { get; set; }
         public View ActiveView { get; set; }
         public PhaseArray Phases { get; } = new PhaseArray();
-        public Units Units { get; set; } = new Units();
+        public Units Units { get; } = new Units();
 
         public IEnumerable<Element> Elements { get { return m_elements; } }
 
@@ -130,8 +130,7 @@ namespace Autodesk.Revit.DB
     {
         Uninitialized,
         Started,
-        RolledBack,
-        Committed
+        RolledBack
     }
 
     public class Transaction : IDisposable
@@ -159,12 +158,6 @@ namespace Autodesk.Revit.DB
         {
             m_document.m_deleted = new List<Element>();
             return m_status = TransactionStatus.Started;
-        }
-
-        public TransactionStatus Commit()
-        {
-            m_document.m_deleted = null;
-            return m_status = TransactionStatus.Committed;
         }
 
         public TransactionStatus RollBack()

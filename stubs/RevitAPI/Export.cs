@@ -15,18 +15,10 @@ namespace Autodesk.Revit.DB
 
     public abstract class RenderNode
     {
-        public string NodeName { get; set; }
     }
 
     public class ViewNode : RenderNode
     {
-        internal ViewNode(View view)
-        {
-            ViewId = view.Id;
-            NodeName = view.Name;
-        }
-
-        public ElementId ViewId { get; }
     }
 
     public class InstanceNode : RenderNode
@@ -69,17 +61,6 @@ namespace Autodesk.Revit.DB
 
     public class FaceNode : RenderNode
     {
-        private readonly Face m_face;
-
-        internal FaceNode(Face face)
-        {
-            m_face = face;
-        }
-
-        public Face GetFace()
-        {
-            return m_face;
-        }
     }
 
     public class MaterialNode : RenderNode
@@ -124,7 +105,6 @@ namespace Autodesk.Revit.DB
         }
 
         public int NumberOfFacets { get { return m_mesh.NumTriangles; } }
-        public int NumberOfPoints { get { return m_mesh.Vertices.Count; } }
 
         public IList<XYZ> GetPoints()
         {
@@ -252,7 +232,7 @@ namespace Autodesk.Revit.DB
                 return;
             }
             m_canceled = false;
-            if (m_context.OnViewBegin(new ViewNode(view)) == RenderNodeAction.Proceed)
+            if (m_context.OnViewBegin(new ViewNode()) == RenderNodeAction.Proceed)
             {
                 ExportElements(m_document, view, Transform.Identity);
             }
@@ -293,7 +273,7 @@ namespace Autodesk.Revit.DB
                     }
                     else if (element.HasRpcContent && m_context is IPhotoRenderContext)
                     {
-                        m_context.OnRPC(new RPCNode { NodeName = element.Name });
+                        m_context.OnRPC(new RPCNode());
                     }
                     else
                     {
@@ -328,7 +308,7 @@ namespace Autodesk.Revit.DB
                     foreach (Face face in ((Solid)o).Faces)
                     {
                         m_context.OnMaterial(new MaterialNode(MaterialOf(element, face.MaterialElementId)));
-                        FaceNode node = new FaceNode(face);
+                        FaceNode node = new FaceNode();
                         if (m_context.OnFaceBegin(node) == RenderNodeAction.Proceed)
                         {
                             m_context.OnPolymesh(new PolymeshTopology(face.Triangulate()));

@@ -184,22 +184,23 @@ namespace Autodesk.Revit.DB
     /// </summary>
     public class Face : GeometryObject
     {
+        private readonly IList<XYZ> m_loop;
+
         public Face(IList<XYZ> loop)
         {
-            Loop = loop;
+            m_loop = loop;
         }
 
-        public IList<XYZ> Loop { get; }
         public ElementId MaterialElementId { get; set; } = ElementId.InvalidElementId;
 
         public Mesh Triangulate()
         {
             List<int> indices = new List<int>();
-            for (int i = 1; i + 1 < Loop.Count; i++)
+            for (int i = 1; i + 1 < m_loop.Count; i++)
             {
                 indices.AddRange(new int[] { 0, i, i + 1 });
             }
-            return new Mesh(Loop, indices) { MaterialElementId = MaterialElementId };
+            return new Mesh(m_loop, indices) { MaterialElementId = MaterialElementId };
         }
     }
 
@@ -213,7 +214,6 @@ namespace Autodesk.Revit.DB
         }
 
         public bool IsEmpty { get { return m_faces.Count == 0; } }
-        public int Size { get { return m_faces.Count; } }
 
         public IEnumerator<Face> GetEnumerator()
         {
@@ -255,11 +255,6 @@ namespace Autodesk.Revit.DB
         public XYZ GetCoordinate(int i)
         {
             return m_points[i];
-        }
-
-        public IList<XYZ> GetCoordinates()
-        {
-            return m_points;
         }
     }
 

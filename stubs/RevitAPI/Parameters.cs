@@ -128,7 +128,7 @@ namespace Autodesk.Revit.DB
             DisplayUnits = displayUnits;
         }
 
-        public DisplayUnitType DisplayUnits { get; set; }
+        public DisplayUnitType DisplayUnits { get; }
     }
 
     /// <summary>

@@ -43,11 +43,6 @@ namespace Autodesk.Revit.DB
         {
             return m_filters;
         }
-
-        public void AddFilter(ElementId filterId)
-        {
-            m_filters.Add(filterId);
-        }
     }
 
     public class ViewOrientation3D
