@@ -15,16 +15,11 @@ namespace MELRONO
         private System.ComponentModel.IContainer components = null;
 
         /// <summary>
-        /// Keeps the caller's list object and refills it on OK; a null list is replaced through
-        /// the ref by a new one.
+        /// Keeps the caller's list object and refills it on OK.
         /// </summary>
         public LevelSelectorForm(ref List<string> selectedLevels)
         {
             InitializeComponent();
-            if (selectedLevels == null)
-            {
-                selectedLevels = new List<string>();
-            }
             m_selectedLevels = selectedLevels;
         }
 

@@ -120,5 +120,25 @@ namespace MELRONO.Tests
             }
             Assert.Equal(new object[] { "Ground", "Roof" }, levels);
         }
+
+        [Fact]
+        public void TheLevelSelectionKeepsTheCheckedLevels()
+        {
+            Settings.Default.s_createViewpoints = true;
+            Settings.Default.s_levelManualSelection = true;
+            m_doc.Add(new Level { Name = "Roof", Elevation = 30 });
+            m_doc.Add(new Level { Name = "Ground", Elevation = 0 });
+            DataGenerator generator = new DataGenerator(Open().Application, m_doc, m_view);
+            using (new Dialogs(form =>
+            {
+                LevelSelectorForm selector = (LevelSelectorForm)form;
+                selector.checkedListBoxLevels.SetItemChecked(1, true);
+                ((Button)selector.AcceptButton).PerformClick();
+            }))
+            {
+                Assert.Equal(DialogResult.OK, generator.LevelSelector());
+            }
+            Assert.Equal(new[] { "Roof" }, generator.m_selectedLevels);
+        }
     }
 }
