@@ -58,7 +58,7 @@ namespace MELRONO.Tests
         }
 
         /// <summary>
-        /// Exports the active view as the export dialog's Save does and reads the file back.
+        /// Exports the active view through DataGenerator to a new file and reads the file back.
         /// </summary>
         protected XElement Export(DataGenerator.GeneratorStatus expected = DataGenerator.GeneratorStatus.SUCCESS, Action<DataGenerator> prepare = null)
         {
