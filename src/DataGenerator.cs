@@ -96,10 +96,6 @@ namespace MELRONO
                     retval = GeneratorStatus.SUCCESS;
                 else if (m_RevitExportCancel.CancelProcess)
                     retval = GeneratorStatus.CANCEL;
-
-                // CloseFile is skipped when an exception is thrown. The finally block only closes
-                // the progress form.
-                m_Writer.CloseFile();
             }
             catch (System.Security.SecurityException)
             {
@@ -120,6 +116,8 @@ namespace MELRONO
             }
             finally
             {
+                // The file is released also when an exception was thrown.
+                m_Writer.CloseFile();
                 m_RevitExportCancel.Close();
             }
             return retval;
@@ -879,6 +877,7 @@ namespace MELRONO
                     }
                     catch (Exception)
                     {
+                        MessageBox.Show("Element " + element.Id.ToString() + " (" + element.UniqueId.ToString() + ") was not processed correctly due to an error.");
                     }
                     this.CloseEntity();
                 }
@@ -948,7 +947,7 @@ namespace MELRONO
                     GeometryInstance instance = geometryObject as GeometryInstance;
                     if (null != (GeometryObject)instance)
                     {
-                        bHandled = ProcessInstance(instance);
+                        bHandled = ProcessInstance(instance) | bHandled;
                     }
                 }
                 // Geometry is written once per element UniqueId into the include library. Every
@@ -961,11 +960,19 @@ namespace MELRONO
 
                     this.OpenIncludeLibrary();
                     componentLibraryId = this.OpenEntity();
-                    // The single | (not ||) makes sure ProcessGeometry runs even when bHandled is
-                    // already true from an instance.
-                    bHandled = ProcessGeometry(element) | bHandled;
-                    this.CloseEntity();
-                    this.CloseIncludeLibrary();
+                    try
+                    {
+                        // The single | (not ||) makes sure ProcessGeometry runs even when bHandled
+                        // is already true from an instance.
+                        bHandled = ProcessGeometry(element) | bHandled;
+                    }
+                    finally
+                    {
+                        // Closed also when ProcessGeometry throws, so later entities do not land
+                        // in the library.
+                        this.CloseEntity();
+                        this.CloseIncludeLibrary();
+                    }
                     if (bHandled)
                     {
                         m_Includes.Add(element.UniqueId, componentLibraryId);
@@ -1575,10 +1582,10 @@ namespace MELRONO
                         { 
                             // The Workset parameter stores an integer workset id. It is written as
                             // the workset name, and skipped if the id does not resolve in the
-                            // active document's workset table.
+                            // workset table of the element's document.
                             if (paramName == "Workset")
                             {
-                                Workset ws = m_worksetTable.GetWorkset(new WorksetId(pair.Value.AsInteger()));
+                                Workset ws = document.GetWorksetTable().GetWorkset(new WorksetId(pair.Value.AsInteger()));
                                 if (null == ws)
                                     continue;
                                 CMelronoID usrStringId = this.AddEntityUserFieldWrapper(CMelronoUserFieldType.MELRONO_UF_TYPE_ALPHA, ref paramName);
@@ -1925,8 +1932,9 @@ namespace MELRONO
                     if(null != placedView) 
                     {             
                         // Only plan views on sheets become filters. The filter name is "<sheet> -
-                        // <view>".
-                        sheetsAndViews.Add(sheet.Name + " - " + placedView.ViewName, placedView.Id);
+                        // <view>"; of two plan views with one name on a sheet (a floor plan and a
+                        // ceiling plan), the later one is kept.
+                        sheetsAndViews[sheet.Name + " - " + placedView.ViewName] = placedView.Id;
                     }
                 }
             }
@@ -2110,9 +2118,9 @@ namespace MELRONO
                 {
                     try
                     {
-                        // Category visibility is always read from the active view, even when the
-                        // element is tested against another view.
-                        isHidden = !c.get_Visible(m_activeView);
+                        // Category visibility is read from the view the element is tested
+                        // against.
+                        isHidden = !c.get_Visible(view);
                     }
                     catch (Exception)
                     { }

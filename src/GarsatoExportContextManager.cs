@@ -133,9 +133,10 @@ namespace MELRONO
         /// </summary>
         int m_nestedness = 0;
         /// <summary>
-        /// Depth saved when entering a link, so OnLinkEnd can restore the host's count.
+        /// Document and depth saved when entering each link, so OnLinkEnd can restore the ones of
+        /// the document that holds the link.
         /// </summary>
-        int m_masterNestedness = 0;
+        Stack<KeyValuePair<Document, int>> m_linkParents = new Stack<KeyValuePair<Document, int>>();
         ElementId m_currentMaterialId = Autodesk.Revit.DB.ElementId.InvalidElementId;
         double m_currentTransparency = 0;
         Color m_currentColor = new Color((byte)0, (byte)0, (byte)0);
@@ -171,20 +172,20 @@ namespace MELRONO
         /// </summary>
         public void RunIPhotoRenderContext()
         {
-            // Each exporter pass opens the include library before the walk and closes it after. If
-            // Export throws, the close call is skipped and the exception is swallowed.
+            // Each exporter pass opens the include library before the walk and closes it after,
+            // also when Export throws; the exception then reaches the caller.
             GarsatoExportContext garsatoExportContext = new GarsatoExportContext(this);
             using (CustomExporter exporter = new CustomExporter(m_masterDoc, garsatoExportContext))
             {
                 exporter.IncludeGeometricObjects = true;
+                m_dg.OpenIncludeLibrary();
                 try
                 {
-                    m_dg.OpenIncludeLibrary();
                     exporter.Export(m_activeView);
-                    m_dg.CloseIncludeLibrary();
                 }
-                catch (Exception e)
+                finally
                 {
+                    m_dg.CloseIncludeLibrary();
                 }
             }
         }
@@ -201,14 +202,14 @@ namespace MELRONO
             using (CustomExporter exporter = new CustomExporter(m_masterDoc, garsatoExportContext))
             {
                 exporter.IncludeGeometricObjects = true;
+                m_dg.OpenIncludeLibrary();
                 try
                 {
-                    m_dg.OpenIncludeLibrary();
                     exporter.Export(m_activeView);
-                    m_dg.CloseIncludeLibrary();
                 }
-                catch (Exception e)
+                finally
                 {
+                    m_dg.CloseIncludeLibrary();
                 }
             }
         }
@@ -356,12 +357,12 @@ namespace MELRONO
         {
             Transform transform = node.GetTransform();
             Document document = node.GetDocument();
+            m_linkParents.Push(new KeyValuePair<Document, int>(m_doc, m_nestedness));
             // A depth of 0 or 1 means the link is met directly in the host, or inside the link
             // element itself. For deeper links, m_doc is not switched to the linked document.
             if (m_nestedness <= 1)
             {
                 m_doc = document;
-                m_masterNestedness = m_nestedness;
                 // Depth is reset so that elements of the linked document count as top-level, and
                 // each one gets its own tree entry under that document.
                 m_nestedness = 0;
@@ -388,10 +389,11 @@ namespace MELRONO
         /// <param name="node"></param>
         public void OnLinkEnd(LinkNode node)
         {
-            // Always restores the host document, even when OnLinkBegin did not switch, so nested
-            // links return straight to the master.
-            m_doc = m_masterDoc;
-            m_nestedness = m_masterNestedness;
+            // Restores the document and depth saved by the matching OnLinkBegin, so a link nested
+            // in a linked document returns to that document.
+            KeyValuePair<Document, int> parent = m_linkParents.Pop();
+            m_doc = parent.Key;
+            m_nestedness = parent.Value;
         }
 
         /// <summary>

@@ -124,10 +124,13 @@ namespace MELRONO
                         MessageBoxButtons.OK,
                         MessageBoxIcon.Warning);
                 }
+                else
+                {
+                    DialogResult = DialogResult.OK;
+                }
 
                 // Reached for every status once a path was chosen, so any warning above appears
                 // before the form closes.
-                DialogResult = DialogResult.OK;
                 Close();
             }
             else
@@ -143,7 +146,8 @@ namespace MELRONO
 
         /// <summary>
         /// Export path that asks for levels first, then for a file path, and applies the stored
-        /// resource settings. Returns Cancel when level selection or the path dialog is dismissed.
+        /// resource settings. Returns OK once the file is saved; Cancel when level selection or the
+        /// path dialog is dismissed, or the export fails or is cancelled.
         /// </summary>
         public DialogResult SaveFile()
         {
@@ -203,12 +207,15 @@ namespace MELRONO
                         MessageBoxButtons.OK,
                         MessageBoxIcon.Warning);
                 }
+                else
+                {
+                    DialogResult = DialogResult.OK;
+                }
 
 	
-                DialogResult = DialogResult.OK;
                 Close();
                 
-                return DialogResult.Cancel;
+                return DialogResult;
             }
             else
             {
@@ -277,6 +284,7 @@ namespace MELRONO
                         MessageBoxIcon.Warning);
                 // Falls back to the view named "{3D}" and warns when no view has that name.
                 targetView = FindView(m_Revit.ActiveUIDocument.Document, "{3D}");
+                isRightView = targetView != null;
                 if (targetView == null)
                 {
                     MessageBox.Show(

@@ -39,6 +39,20 @@ namespace MELRONO.Tests
         }
 
         [Fact]
+        public void ExportDialogClosesWithCancelWhenTheSaveFails()
+        {
+            m_view.Name = "South";
+            m_doc.ActiveView = m_doc.Add(new ViewPlan { Name = "Level 1" });
+            UIApplication ui = Open();
+            RevitExportForm form = new RevitExportForm(ui, new ExternalCommandData(ui));
+            using (new Dialogs(dialog => Control<Button>(dialog, "btnSave").PerformClick(),
+                save => AnswerSave(save, Path.Combine(m_dir, "office.sp")), error => error.Close(), failed => failed.Close()))
+            {
+                Assert.Equal(DialogResult.Cancel, form.ShowDialog());
+            }
+        }
+
+        [Fact]
         public void ExportDialogWarnsOfTemplatesAndLinkedModels()
         {
             m_doc.Add(new View3D { Name = "Template", IsTemplate = true });

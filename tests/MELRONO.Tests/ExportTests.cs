@@ -94,6 +94,28 @@ namespace MELRONO.Tests
         }
 
         [Fact]
+        public void ALinkNestedInALinkedModelReturnsToThatModel()
+        {
+            Add(new Element { Name = "Wall 1" }, "Walls", Square(1));
+            Document structure = new Document("Structure") { IsLinked = true };
+            Document survey = new Document("Survey") { IsLinked = true };
+            survey.Add(new Element { Name = "Marker 1", Category = new Category("Site") }).GeometryObjects.Add(Square(1));
+            structure.Add(new RevitLinkInstance { Name = "Survey : 1", LinkDocument = survey });
+            structure.Add(new Element { Name = "Column 1", Category = new Category("Columns") }).GeometryObjects.Add(Square(1));
+            m_doc.Add(new RevitLinkInstance { Name = "Structure : 1", LinkDocument = structure });
+
+            XElement file;
+            using (new Dialogs())
+            {
+                file = Export();
+            }
+
+            Assert.Single(file.Descendants("Entity"), e => (string)e.Attribute("name") == "Wall 1");
+            Assert.NotNull(Entity(file, "Office", "Structure - linked", "Columns", "Columns", "Columns", "Column 1"));
+            Assert.NotNull(Entity(file, "Office", "Survey - linked", "Site", "Site", "Site", "Marker 1"));
+        }
+
+        [Fact]
         public void RoomsBecomeWorkspacesOnlyWhenSet()
         {
             Room room = Add(new Room { Name = "Living" }, "Rooms", Square(3));

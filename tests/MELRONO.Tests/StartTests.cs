@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Windows.Forms;
+using Autodesk.Revit.UI;
 using MELRONO.Properties;
 using System.Xml.Linq;
 using Xunit;
@@ -47,6 +49,30 @@ namespace MELRONO.Tests
             XElement settings = XElement.Load(path).Element("Settings");
             Assert.Equal("true", (string)settings.Attribute("buildResourceTree"));
             Assert.Equal("RESOURCE_TYPE_OTHER", (string)settings.Attribute("defaultResourceType"));
+        }
+
+        [Fact]
+        public void SaveFileReportsOkOnlyWhenTheFileIsSaved()
+        {
+            Add(new Autodesk.Revit.DB.Element { Name = "Wall 1" }, "Walls", Square(1));
+            UIApplication ui = Open();
+            RevitExportForm form = new RevitExportForm(ui, new ExternalCommandData(ui));
+            using (new Dialogs(save => AnswerSave(save, Path.Combine(m_dir, "office.sp"))))
+            {
+                Assert.Equal(DialogResult.OK, form.SaveFile());
+            }
+
+            // Without a 3D view the export fails: the error and the failure are shown, and the file
+            // it had claimed is released and removed.
+            File.Delete(Path.Combine(m_dir, "office.sp"));
+            m_doc.ActiveView = m_doc.Add(new Autodesk.Revit.DB.ViewPlan { Name = "Level 1" });
+            form = new RevitExportForm(ui, new ExternalCommandData(ui));
+            using (new Dialogs(save => AnswerSave(save, Path.Combine(m_dir, "plan.sp")), error => error.Close(), failed => failed.Close()))
+            {
+                Assert.Equal(DialogResult.Cancel, form.SaveFile());
+            }
+            Assert.Equal(DialogResult.Cancel, form.DialogResult);
+            Assert.Empty(Directory.GetFiles(m_dir));
         }
     }
 }
