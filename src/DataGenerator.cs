@@ -221,7 +221,7 @@ namespace MELRONO
             FilteredElementIterator it = collector.GetElementIterator();
             while (it.MoveNext())
             {
-                Element element = it.Current as Element;
+                Element element = it.Current;
                 if (null != element.Category && !m_Categories.ContainsKey(element.Category.Name))
                     m_Categories.Add(element.Category.Name, element.Category);
             }
@@ -794,7 +794,7 @@ namespace MELRONO
 
                 // get element
                 Element element = m_currentDocument.GetElement(m_melronoIdToElementId[melrono_id]);
-                if (null != (Element)element)
+                if (null != element)
                 {
                     System.Windows.Forms.Application.DoEvents();
                     if (m_RevitExportCancel.CancelProcess)
@@ -841,7 +841,7 @@ namespace MELRONO
 
                 // get element
                 Element element = m_currentDocument.GetElement(uniqueId);
-                if (null != (Element)element)
+                if (null != element)
                 {
                     System.Windows.Forms.Application.DoEvents();
                     if (m_RevitExportCancel.CancelProcess)
@@ -854,9 +854,9 @@ namespace MELRONO
                         // Parameters, the UID field and filter membership are written only for
                         // elements that produced geometry. The entity itself is still opened and
                         // closed.
-                        if (ProcessElement((Element)element))
+                        if (ProcessElement(element))
                         {
-                            ImportElementParameters(m_currentDocument, (Element)element);
+                            ImportElementParameters(m_currentDocument, element);
 
                             if (element.UniqueId.Length > 0)
                             {
@@ -945,7 +945,7 @@ namespace MELRONO
                         continue;
 
                     GeometryInstance instance = geometryObject as GeometryInstance;
-                    if (null != (GeometryObject)instance)
+                    if (null != instance)
                     {
                         bHandled = ProcessInstance(instance) | bHandled;
                     }
@@ -1000,7 +1000,7 @@ namespace MELRONO
             GeometryElement geometry = null;
 
             geometry = element.get_Geometry(m_ViewOptions);
-            if (null == (GeometryElement)geometry)
+            if (null == geometry)
             {
                 return false;
             }
@@ -1065,7 +1065,7 @@ namespace MELRONO
                 if (gStyle == null || gStyle.GraphicsStyleCategory.Name!="Light Source")
                 {
                     Solid solid = geometryObject as Solid;
-                    if (null != (GeometryObject)solid)
+                    if (null != solid)
                     {
                         if (ProcessSolid(solid, null, element.UniqueId))
                         {
@@ -1074,7 +1074,7 @@ namespace MELRONO
                         continue;
                     }
                     PolyLine polyline = geometryObject as PolyLine;
-                    if (null != (GeometryObject)polyline)
+                    if (null != polyline)
                     {
                         if (ScanPolyline(polyline, null))
                         {
@@ -1083,7 +1083,7 @@ namespace MELRONO
                         continue;
                     }
                     Mesh mesh = geometryObject as Mesh;
-                    if (null != (GeometryObject)mesh)
+                    if (null != mesh)
                     {
                         if (ScanMesh(mesh, null, mesh.MaterialElementId, element.UniqueId))
                         {
@@ -1094,7 +1094,7 @@ namespace MELRONO
                     Curve baseCurve = geometryObject as Curve;
                     // Only bounded Lines become two-point polylines. Arcs and ellipses are
                     // tessellated into point runs.
-                    if (null != (GeometryObject)geometryObject as Line && null != (GeometryObject)baseCurve && baseCurve.IsBound)
+                    if (null != geometryObject as Line && null != baseCurve && baseCurve.IsBound)
                     {
                         Line line = geometryObject as Line;
                         if (ScanLine(line, null))
@@ -1104,14 +1104,14 @@ namespace MELRONO
                         continue;
                     }
                     Arc arc = geometryObject as Arc;
-                    if (null != (GeometryObject)arc)
+                    if (null != arc)
                     {
                         ScanArc(arc, null);
                         bHandled = true;
                         continue;
                     }
                     Ellipse ellipse = geometryObject as Ellipse;
-                    if (null != (GeometryObject)ellipse)
+                    if (null != ellipse)
                     {
                         ScanEllipse(ellipse, null);
                         bHandled = true;
@@ -1138,7 +1138,7 @@ namespace MELRONO
                 if (gStyle == null || gStyle.GraphicsStyleCategory.Name != "Light Source")
                 {
                     Solid solid = geometryObject as Solid;
-                    if (null != (GeometryObject)solid)
+                    if (null != solid)
                     {
                         if (ProcessSolid(solid, null, elementUID))
                         {
@@ -1147,7 +1147,7 @@ namespace MELRONO
                         continue;
                     }
                     PolyLine polyline = geometryObject as PolyLine;
-                    if (null != (GeometryObject)polyline)
+                    if (null != polyline)
                     {
                         if (ScanPolyline(polyline, null))
                         {
@@ -1156,7 +1156,7 @@ namespace MELRONO
                         continue;
                     }
                     Mesh mesh = geometryObject as Mesh;
-                    if (null != (GeometryObject)mesh)
+                    if (null != mesh)
                     {
                         if (ScanMesh(mesh, null, mesh.MaterialElementId, elementUID))
                         {
@@ -1165,7 +1165,7 @@ namespace MELRONO
                         continue;
                     }
                     Curve baseCurve = geometryObject as Curve;
-                    if (null != (GeometryObject)geometryObject as Line && null != (GeometryObject)baseCurve && baseCurve.IsBound)
+                    if (null != geometryObject as Line && null != baseCurve && baseCurve.IsBound)
                     {
                         Line line = geometryObject as Line;
                         if (ScanLine(line, null))
@@ -1175,14 +1175,14 @@ namespace MELRONO
                         continue;
                     }
                     Arc arc = geometryObject as Arc;
-                    if (null != (GeometryObject)arc)
+                    if (null != arc)
                     {
                         ScanArc(arc, null);
                         bHandled = true;
                         continue;
                     }
                     Ellipse ellipse = geometryObject as Ellipse;
-                    if (null != (GeometryObject)ellipse)
+                    if (null != ellipse)
                     {
                         ScanEllipse(ellipse, null);
                         bHandled = true;
@@ -1224,7 +1224,7 @@ namespace MELRONO
 
         bool ScanMesh(Mesh mesh, Autodesk.Revit.DB.Transform transform, ElementId materialElementId, string elementUID)
         {
-            if (null == (GeometryObject)mesh)
+            if (null == mesh)
             {
                 return false;
             }
@@ -1381,7 +1381,7 @@ namespace MELRONO
                                     float transp = m.Transparency / 100.0f;
                                     // Colour channels run from 0 to 255 and are scaled to 0..1. A
                                     // red of 128 becomes about 0.502.
-                                    CMelronoColorRGB diffuseCol = new CMelronoColorRGB(((float)m.Color.Red / 255.0f), ((float)m.Color.Green / 255.0f), ((float)m.Color.Blue / 255.0f));
+                                    CMelronoColorRGB diffuseCol = new CMelronoColorRGB((m.Color.Red / 255.0f), (m.Color.Green / 255.0f), (m.Color.Blue / 255.0f));
                                     CMelronoColorRGB transpCol = new CMelronoColorRGB(transp, transp, transp);
                                     mat.setDiffuse(diffuseCol);
                                     mat.setTransmission(transpCol);
@@ -1406,7 +1406,7 @@ namespace MELRONO
                                 {
                                     def = false;
                                     float transp = m.Transparency / 100.0f;
-                                    CMelronoColorRGB diffuseCol = new CMelronoColorRGB(((float)m.Color.Red / 255.0f), ((float)m.Color.Green / 255.0f), ((float)m.Color.Blue / 255.0f));
+                                    CMelronoColorRGB diffuseCol = new CMelronoColorRGB((m.Color.Red / 255.0f), (m.Color.Green / 255.0f), (m.Color.Blue / 255.0f));
                                     CMelronoColorRGB transpCol = new CMelronoColorRGB(transp, transp, transp);
                                     mat.setDiffuse(diffuseCol);
                                     mat.setTransmission(transpCol);
@@ -1428,7 +1428,7 @@ namespace MELRONO
                     if (null != material)
                     {
                         float transp = material.Transparency / 100.0f;
-                        CMelronoColorRGB diffuseCol = new CMelronoColorRGB(((float)material.Color.Red / 255.0f), ((float)material.Color.Green / 255.0f), ((float)material.Color.Blue / 255.0f));
+                        CMelronoColorRGB diffuseCol = new CMelronoColorRGB((material.Color.Red / 255.0f), (material.Color.Green / 255.0f), (material.Color.Blue / 255.0f));
                         CMelronoColorRGB transpCol = new CMelronoColorRGB(transp, transp, transp);
                         mat.setDiffuse(diffuseCol);
                         mat.setTransmission(transpCol);
@@ -1458,7 +1458,7 @@ namespace MELRONO
                 if (Visibility.Visible != face.Visibility)
                     continue;
                 Mesh mesh = face.Triangulate();
-                if (null == (GeometryObject)mesh)
+                if (null == mesh)
                 {
                     continue;
                 }
@@ -1901,7 +1901,7 @@ namespace MELRONO
                             // a metre, and added to the level elevation. With a setting of 3 and a
                             // level at 10, the top plane sits at 10 + 9.84252 = 19.84252.
                             CMelronoID cp2 = InsertCuttingPlane(levelName + " - Top",
-                                (float)m_levels.ElementAt(i).Key + (float)((float)Settings.Default.s_numericDistanceFromLevel * 3.28084f),
+                                (float)m_levels.ElementAt(i).Key + (float)Settings.Default.s_numericDistanceFromLevel * 3.28084f,
                                 true);
                             if (cp2.isValid() && !cp2.isNULL())
                                 viewPoint.addCuttingPlaneID(cp2);
@@ -2087,8 +2087,8 @@ namespace MELRONO
             // Index 14 is the Z part of the translation row. An elevation of 12.5 puts the plane
             // at (0, 0, 12.5), in the same units as the level elevations.
             matrix[14] = elevation;
-            CMelronoTransform trans = new CMelronoTransform((float)matrix[0], (float)matrix[1], (float)matrix[2], (float)matrix[3], (float)matrix[4], (float)matrix[5], (float)matrix[6], (float)matrix[7],
-                (float)matrix[8], (float)matrix[9], (float)matrix[10], (float)matrix[11], (float)matrix[12], (float)matrix[13], (float)matrix[14], (float)matrix[15]);
+            CMelronoTransform trans = new CMelronoTransform(matrix[0], matrix[1], matrix[2], matrix[3], matrix[4], matrix[5], matrix[6], matrix[7],
+                matrix[8], matrix[9], matrix[10], matrix[11], matrix[12], matrix[13], matrix[14], matrix[15]);
 
             CMelronoString melrono_name = synstr(name);
             cP.setName(melrono_name);

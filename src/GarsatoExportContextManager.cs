@@ -139,7 +139,7 @@ namespace MELRONO
         Stack<KeyValuePair<Document, int>> m_linkParents = new Stack<KeyValuePair<Document, int>>();
         ElementId m_currentMaterialId = Autodesk.Revit.DB.ElementId.InvalidElementId;
         double m_currentTransparency = 0;
-        Color m_currentColor = new Color((byte)0, (byte)0, (byte)0);
+        Color m_currentColor = new Color(0, 0, 0);
         CMelronoMaterial m_currentMelronoMaterial;
         Autodesk.Revit.DB.ElementId m_currentElementId;
         Dictionary<Autodesk.Revit.DB.Document, Autodesk.Revit.DB.Transform> m_linkTransforms;
@@ -423,7 +423,7 @@ namespace MELRONO
                         {
                             // An invalid color falls back to mid grey, 128/255 ≈ 0.502 per
                             // channel.
-                            m_currentColor = new Color((byte)128, (byte)128, (byte)128);
+                            m_currentColor = new Color(128, 128, 128);
                         }
                         m_currentMaterialId = node.MaterialId;
                     }
@@ -453,7 +453,7 @@ namespace MELRONO
                     }
                     else
                     {
-                        m_currentColor = new Color((byte)128, (byte)128, (byte)128);
+                        m_currentColor = new Color(128, 128, 128);
                     }
                     CMelronoColorRGB color = new CMelronoColorRGB(m_currentColor.Red / 255f, m_currentColor.Green / 255f, m_currentColor.Blue / 255f);
                     m_currentMelronoMaterial.setDiffuse(color);
