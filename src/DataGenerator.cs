@@ -105,9 +105,8 @@ namespace MELRONO
                 m_RevitExportCancel.Close();
                 retval = GeneratorStatus.FAILURE;
             }
-            catch (System.Exception ex)
+            catch (System.Exception)
             {
-                string errorlog = ex.StackTrace;
                 MessageBox.Show(RevitExportResource.ERR_EXCEPTION,
                                 RevitExportResource.MESSAGE_BOX_TITLE,
                                 MessageBoxButtons.OK, MessageBoxIcon.Warning);
@@ -338,8 +337,7 @@ namespace MELRONO
                     double ns = 0.0;
                     double elev = 0.0;
 
-                    Parameter p = null;
-                    p = point.get_Parameter(BuiltInParameter.BASEPOINT_ANGLETON_PARAM);
+                    Parameter p = point.get_Parameter(BuiltInParameter.BASEPOINT_ANGLETON_PARAM);
                     if (null != p)
                     {
                         // For shared points the value is read and discarded, so angle, ew, ns and
@@ -526,8 +524,7 @@ namespace MELRONO
             // The type name falls back to the family name. An element with no type is filed as
             // category/family/family.
             string eFamilyType = eFamily;
-            ElementType eType = null;
-            eType = doc.GetElement(el.GetTypeId()) as ElementType;
+            ElementType eType = doc.GetElement(el.GetTypeId()) as ElementType;
             if (eType != null)
             {
                 eFamilyType = eType.Name;
@@ -593,14 +590,11 @@ namespace MELRONO
         //gets the category, family and type of a part element
         private bool GetPartCategoryFamilyType(Part part, Document doc, ref string category, ref string family, ref string familyType)
         {
-            string eCategory = "";
-            eCategory = part.get_Parameter(BuiltInParameter.PART_ORIG_CATEGORY_NAME).AsString();
+            string eCategory = part.get_Parameter(BuiltInParameter.PART_ORIG_CATEGORY_NAME).AsString();
             
-            string eFamily = eCategory;
-            eFamily = part.get_Parameter(BuiltInParameter.PART_ORIG_FAMILY_NAME).AsString();
+            string eFamily = part.get_Parameter(BuiltInParameter.PART_ORIG_FAMILY_NAME).AsString();
             
-            string eFamilyType = eFamily;
-            eFamilyType = part.get_Parameter(BuiltInParameter.PART_ORIG_TYPE_NAME).AsString();
+            string eFamilyType = part.get_Parameter(BuiltInParameter.PART_ORIG_TYPE_NAME).AsString();
             
             bool gotValidData = true;
 
@@ -826,7 +820,7 @@ namespace MELRONO
                     }
                     catch (Exception)
                     {
-                        MessageBox.Show("Element " + element.Id.ToString() + " (" + element.UniqueId.ToString() + ") was not processed correctly due to an error.");
+                        MessageBox.Show("Element " + element.Id.ToString() + " (" + element.UniqueId + ") was not processed correctly due to an error.");
                     }
                     this.CloseEntity();
                 }
@@ -877,7 +871,7 @@ namespace MELRONO
                     }
                     catch (Exception)
                     {
-                        MessageBox.Show("Element " + element.Id.ToString() + " (" + element.UniqueId.ToString() + ") was not processed correctly due to an error.");
+                        MessageBox.Show("Element " + element.Id.ToString() + " (" + element.UniqueId + ") was not processed correctly due to an error.");
                     }
                     this.CloseEntity();
                 }
@@ -923,9 +917,7 @@ namespace MELRONO
             {
                 return false;
             }
-            GeometryElement geometry = null;
-
-            geometry = element.get_Geometry(m_ViewOptions);
+            GeometryElement geometry = element.get_Geometry(m_ViewOptions);
             if (null == geometry || geometry.Count() == 0)
             {
                 return false;
@@ -956,10 +948,8 @@ namespace MELRONO
                 // the next time it appears.
                 if (!m_Includes.ContainsKey(element.UniqueId))
                 {
-                    CMelronoID componentLibraryId = new CMelronoID();
-
                     this.OpenIncludeLibrary();
-                    componentLibraryId = this.OpenEntity();
+                    CMelronoID componentLibraryId = this.OpenEntity();
                     try
                     {
                         // The single | (not ||) makes sure ProcessGeometry runs even when bHandled
@@ -997,9 +987,7 @@ namespace MELRONO
             {
                 return false;
             }
-            GeometryElement geometry = null;
-
-            geometry = element.get_Geometry(m_ViewOptions);
+            GeometryElement geometry = element.get_Geometry(m_ViewOptions);
             if (null == geometry)
             {
                 return false;
@@ -1232,7 +1220,6 @@ namespace MELRONO
             try
             {
                 CMelronoPoint3DArray melronoVertices = new CMelronoPoint3DArray();
-                CMelronoIntArray melronoPolygons = new CMelronoIntArray();
 
                 IList<Autodesk.Revit.DB.XYZ> vertices = mesh.Vertices;
                 int triangleCount = mesh.NumTriangles;
@@ -1278,13 +1265,12 @@ namespace MELRONO
                 {
                     return false;
                 }
-                melronoPolygons = new CMelronoIntArray(melronoPolygonsStl);
+                CMelronoIntArray melronoPolygons = new CMelronoIntArray(melronoPolygonsStl);
 
                 this.OpenEntity();
-                CMelronoMaterial material = new CMelronoMaterial();
                 // The material is looked up by the face or mesh material and set on a child
                 // entity, so each shell carries its own colour.
-                material = MelronoMaterialByMaterialElementID(materialElementId, elementUID);
+                CMelronoMaterial material = MelronoMaterialByMaterialElementID(materialElementId, elementUID);
                 this.SetMaterial(material);
                 this.InsertShell(new CMelronoShell(melronoVertices, melronoPolygons));
                 this.CloseEntity();
@@ -1450,9 +1436,6 @@ namespace MELRONO
 
             this.OpenEntity();
 
-            CMelronoMaterial defaultMat = new CMelronoMaterial();
-            defaultMat.setDiffuse(new CMelronoColorRGB(0.0f, 0.0f, 0.0f));
-
             foreach (Face face in faces)
             {
                 if (Visibility.Visible != face.Visibility)
@@ -1488,7 +1471,7 @@ namespace MELRONO
             {
                 try
                 {
-                    allParams.Add(p.Definition.Name.ToString(), p);
+                    allParams.Add(p.Definition.Name, p);
                 }
                 catch (Exception)
                 { }
@@ -1503,7 +1486,7 @@ namespace MELRONO
                     {
                         try
                         {
-                            allParams.Add("Family Parameter: " + p.Definition.Name.ToString(), p);
+                            allParams.Add("Family Parameter: " + p.Definition.Name, p);
                         }
                         catch (Exception)
                         { }
@@ -1519,7 +1502,7 @@ namespace MELRONO
                     {
                         try
                         {
-                            allParams.Add("Type Parameter: " + p.Definition.Name.ToString(), p);
+                            allParams.Add("Type Parameter: " + p.Definition.Name, p);
                         }
                         catch (Exception)
                         { }
@@ -1726,7 +1709,7 @@ namespace MELRONO
                         {
                             // The list is a run of unique ids each ending in ';', for example
                             // "a;b;". It is stored as a single alpha user field.
-                            deletedList += el.UniqueId.ToString() + ";";
+                            deletedList += el.UniqueId + ";";
                         }
                     }
                 }
@@ -1820,7 +1803,7 @@ namespace MELRONO
                 if (spatial is Room)
                 {
                     Room room = spatial as Room;
-                    this.OpenEntity(synstr(room.Name.ToString()), synstr(room.UniqueId.ToString()));
+                    this.OpenEntity(synstr(room.Name.ToString()), synstr(room.UniqueId));
                     try
                     {
                         ImportElementParameters(m_currentDocument, room);
@@ -1834,7 +1817,7 @@ namespace MELRONO
                     }
                     catch (Exception ex)
                     {
-                        MessageBox.Show("Exception in GetDocumentRooms: " + ex.Message.ToString());
+                        MessageBox.Show("Exception in GetDocumentRooms: " + ex.Message);
                     }
                     // The entity is marked as a workspace even if processing the room threw, so
                     // every room still gives a workspace.
@@ -1970,7 +1953,7 @@ namespace MELRONO
                         // belongs to the active 3D view.
                         if (!IsHiddenElement(el, vp, true))
                         {
-                            List<CMelronoID> filtersHit = new List<CMelronoID>();
+                            List<CMelronoID> filtersHit;
                             // One element can sit in plan views on several sheets, so each element
                             // id maps to a list of all filter ids that contain it.
                             if(m_itemToGarsatoFilterMap.TryGetValue(el.Id, out filtersHit))
@@ -2002,7 +1985,7 @@ namespace MELRONO
 
             try 
             {
-                List<CMelronoID> filtersHit = new List<CMelronoID>();
+                List<CMelronoID> filtersHit;
                 if(m_itemToGarsatoFilterMap.TryGetValue(e, out filtersHit))
                 {
                     foreach(CMelronoID filterId in filtersHit)

@@ -183,7 +183,7 @@ namespace MELRONO
         // List box editing methods
         private void buttonAdd_Click(object sender, System.EventArgs e)
         {
-            string s = tb_stringInput.Text.ToString();
+            string s = tb_stringInput.Text;
             // Empty input is ignored; duplicates and whitespace-only names are accepted.
             if (s.Length > 0)
                 lb_stringsToMatch.Items.Add(s);

@@ -224,17 +224,11 @@ namespace MELRONO
             // OnRPC reads this value, so it holds the element whose geometry is currently being
             // walked.
             m_currentElementId = elementId;
-            string strTree = "";
             string cat = "";
             string fam = "";
             string type = "";
             Element elm = m_doc.GetElement(elementId);
             m_dg.GetElementCategoryFamilyType(elm, m_doc, ref cat, ref fam, ref type);
-            strTree = m_doc.Title;
-            if (strTree == null || strTree.Length == 0)
-            {
-                strTree = "Unnamed Document";
-            }
             CMelronoID MelronoId = null;
             // Link elements get no entity of their own; their content is walked under the linked
             // document after OnLinkBegin. OnElementEnd has to apply the same test so that opens
@@ -261,7 +255,7 @@ namespace MELRONO
                     m_melronoIdToElementId[MelronoId] = elementId;
                     m_dg.m_garsatoEntitiesTreeCounter++;
                 }
-                catch (Exception e)
+                catch (Exception)
                 {
                 }
             }
@@ -296,7 +290,7 @@ namespace MELRONO
         /// <returns></returns>
         public RenderNodeAction OnFaceBegin(FaceNode node)
         {
-            CMelronoID MelronoId = m_dg.OpenEntity();
+            m_dg.OpenEntity();
             if (m_currentMelronoMaterial != null)
                 m_dg.SetMaterial(m_currentMelronoMaterial);
             return RenderNodeAction.Proceed;
@@ -318,14 +312,13 @@ namespace MELRONO
         /// <returns></returns>
         public RenderNodeAction OnInstanceBegin(InstanceNode node)
         {
-            ElementId id = node.GetSymbolId();
-            CMelronoID MelronoId = m_dg.OpenEntity();
+            m_dg.OpenEntity();
             try
             {
                 CMelronoTransform MelronoTransform = m_dg.RevitTransformToGarsatoTransform(node.GetTransform());
                 m_dg.SetTransform(MelronoTransform);
             }
-            catch (Exception e)
+            catch (Exception)
             {
             }
             return RenderNodeAction.Proceed;
@@ -465,7 +458,7 @@ namespace MELRONO
 
                 }
             }
-            catch (Exception e)
+            catch (Exception)
             {
             }
 
@@ -478,7 +471,6 @@ namespace MELRONO
         public void OnPolymesh(PolymeshTopology node)
         {
             CMelronoPoint3DArray points = new CMelronoPoint3DArray();
-            CMelronoIntArray facets = new CMelronoIntArray();
             IList<XYZ> vertices = node.GetPoints();
             int nFacets = node.NumberOfFacets;
             int nVertices = vertices.Count;
@@ -513,7 +505,7 @@ namespace MELRONO
                     faceBuffer.Add(V3);
                 }
             }
-            facets = new CMelronoIntArray(faceBuffer);
+            CMelronoIntArray facets = new CMelronoIntArray(faceBuffer);
             m_dg.OpenEntity();
             m_dg.InsertShell(new CMelronoShell(points, facets));
             if (m_currentMelronoMaterial != null)
@@ -583,7 +575,7 @@ namespace MELRONO
                         return RenderNodeAction.Skip;
                     }
                 }
-                catch (Exception e)
+                catch (Exception)
                 {
                 }
             }
@@ -622,7 +614,7 @@ namespace MELRONO
                 if (m_currentMelronoMaterial != null)
                     m_dg.SetMaterial(m_currentMelronoMaterial);
             }
-            catch (Exception e)
+            catch (Exception)
             {
             }
             // Reached after an exception as well as on success, so the open above is matched on
