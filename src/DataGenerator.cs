@@ -1340,10 +1340,10 @@ namespace MELRONO
             CMelronoMaterial mat = new CMelronoMaterial();
             try
             {
-                // An integer value of -1 is Revit's invalid element id, meaning the face or mesh
-                // names no material. The material is then looked for first on the family symbol,
-                // then on the element's category, and white is used if neither gives one.
-                if (materialElementId.IntegerValue == -1) // "null" id
+                // The invalid element id means the face or mesh names no material. The material
+                // is then looked for first on the family symbol, then on the element's category,
+                // and white is used if neither gives one.
+                if (materialElementId == ElementId.InvalidElementId)
                 {
                     bool def = true;
 
@@ -1355,7 +1355,7 @@ namespace MELRONO
                         List<ElementId> mats = fi.Symbol.GetMaterialIds(true).ToList<ElementId>();
                         foreach (ElementId elId in mats)
                         {
-                            if (elId.IntegerValue != -1 && elId != null)
+                            if (elId != ElementId.InvalidElementId && elId != null)
                             {
                                 Material m = m_currentDocument.GetElement(elId) as Material;
                                 if (m != null)
@@ -1388,7 +1388,7 @@ namespace MELRONO
                             if (c != null)
                             {
                                 Material m = c.Material;
-                                if (m != null && m.Id.IntegerValue != -1)
+                                if (m != null && m.Id != ElementId.InvalidElementId)
                                 {
                                     def = false;
                                     float transp = m.Transparency / 100.0f;
