@@ -236,7 +236,7 @@ namespace MELRONO
             ScanFilters();
             m_RevitExportCancel.Show();
 
-            GetAllElementsTroughCustomExporter(ref m_visibleElements);
+            GetAllElementsThroughCustomExporter(ref m_visibleElements);
 
             DocumentListItem masterItem;
             masterItem.document = m_ActiveDocument;
@@ -1311,8 +1311,8 @@ namespace MELRONO
         /// </summary>
         public void ScanArc(Autodesk.Revit.DB.Arc arc, Autodesk.Revit.DB.Transform transform)
         {
-            IList<Autodesk.Revit.DB.XYZ> tslst = arc.Tessellate();
-            ScanTesselated(tslst, "tesselated arc");
+            IList<Autodesk.Revit.DB.XYZ> tesselatedList = arc.Tessellate();
+            ScanTesselated(tesselatedList, "tesselated arc");
         }
 
         void ScanEllipse(Ellipse ellipse, Autodesk.Revit.DB.Transform transform)
@@ -1720,7 +1720,7 @@ namespace MELRONO
             }
         }
 
-        private void GetAllElementsTroughCustomExporter(ref List<ElementId> elements)
+        private void GetAllElementsThroughCustomExporter(ref List<ElementId> elements)
         {
             ExportContext context = new ExportContext(m_currentDocument);
             using (CustomExporter exporter = new CustomExporter(m_currentDocument, context))

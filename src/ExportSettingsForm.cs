@@ -150,7 +150,7 @@ namespace MELRONO
         }
 
         // form closing methods
-        private void buttonCancel_Click(object sender, System.EventArgs e)
+        private void buttonClose_Click(object sender, System.EventArgs e)
         {
             Settings.Default.Save();
             this.Close();
@@ -366,7 +366,7 @@ namespace MELRONO
             this.buttonClose.TabIndex = 16;
             this.buttonClose.Text = "Close";
             this.buttonClose.UseVisualStyleBackColor = true;
-            this.buttonClose.Click += new System.EventHandler(this.buttonCancel_Click);
+            this.buttonClose.Click += new System.EventHandler(this.buttonClose_Click);
             // 
             // lb_stringsToMatch
             // 

@@ -99,10 +99,10 @@ namespace MELRONO
 
                 // Workspace material has a pure blue diffuse colour and a transmission of 0.75 on
                 // each channel.
-                CMelronoMaterial selector = new CMelronoMaterial();
-                selector.setDiffuse(new CMelronoColorRGB(0.0F, 0.0F, 1.0F));
-                selector.setTransmission(new CMelronoColorRGB(0.75F, 0.75F, 0.75F));
-                m_Generator.SetWorkspaceMaterial(selector);
+                CMelronoMaterial workspaceMaterial = new CMelronoMaterial();
+                workspaceMaterial.setDiffuse(new CMelronoColorRGB(0.0F, 0.0F, 1.0F));
+                workspaceMaterial.setTransmission(new CMelronoColorRGB(0.75F, 0.75F, 0.75F));
+                m_Generator.SetWorkspaceMaterial(workspaceMaterial);
                 m_Generator.SetBuildResourceTreeOnImport(true);
 
                 // SaveSPFile reports failure or cancellation through its status rather than by
@@ -164,10 +164,10 @@ namespace MELRONO
 
             if (!String.IsNullOrEmpty(fullpath))
             {
-                CMelronoMaterial selector = new CMelronoMaterial();
-                selector.setDiffuse(new CMelronoColorRGB(0.0F, 0.0F, 1.0F));
-                selector.setTransmission(new CMelronoColorRGB(0.75F, 0.75F, 0.75F));
-                m_Generator.SetWorkspaceMaterial(selector);
+                CMelronoMaterial workspaceMaterial = new CMelronoMaterial();
+                workspaceMaterial.setDiffuse(new CMelronoColorRGB(0.0F, 0.0F, 1.0F));
+                workspaceMaterial.setTransmission(new CMelronoColorRGB(0.75F, 0.75F, 0.75F));
+                m_Generator.SetWorkspaceMaterial(workspaceMaterial);
                 // Resource-tree creation follows the stored setting here, whereas the Save button
                 // always turns it on.
                 if (Settings.Default.s_createResourcesFrom3D)
