@@ -1786,7 +1786,6 @@ namespace MELRONO
             }
         }
 
-        //2. rooms
         public void GetDocumentRooms(CMelronoTransform documentTransform)
         {
             // Only Room objects among the spatial elements become workspaces; areas and spaces are
@@ -1827,7 +1826,6 @@ namespace MELRONO
             }
         }
 
-        //1. camera
         private void ProcessActiveViewCamera()
         {
             // The active view must be a 3D view, because its orientation provides the camera.
